@@ -25,7 +25,8 @@ namespace PMThreadMonitor
             }
 
             //Start a thread to check running processes for waiting threads.
-            ThreadStart ts = Monitor;
+            //The interrupt from Main ends in Monitor's Thread.Sleep: catch it here so the thread ends quietly.
+            ThreadStart ts = () => { try { Monitor(); } catch (ThreadInterruptedException) { } };
             Thread t = new Thread(ts);
             t.Start();
             Console.ReadLine();

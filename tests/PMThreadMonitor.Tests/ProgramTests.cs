@@ -61,6 +61,25 @@ namespace PMThreadMonitor.Tests
         }
 
         [Fact]
+        public async Task EnterStopsTheProgramQuietly()
+        {
+            Process process = Start("100", "pmthreadmonitor_no_such_process");
+            try
+            {
+                Assert.Equal("-START-", await ReadLine(process));
+                process.StandardInput.WriteLine();
+                string error = await process.StandardError.ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(5));
+                await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(5));
+                Assert.Equal(0, process.ExitCode);
+                Assert.Equal("", error);
+            }
+            finally
+            {
+                Stop(process);
+            }
+        }
+
+        [Fact]
         public async Task AnUnparsableFrequencyEndsTheProgramWithAnError()
         {
             Process process = Start("abc", "pmthreadmonitor_no_such_process");
