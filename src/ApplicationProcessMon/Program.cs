@@ -63,7 +63,6 @@ namespace PMThreadMonitor
                         int waitingThreadCount = 0;
                         int totalThreads = 0;
 
-                        pthreads.Clear();
                         foreach (Process process in processes)
                         {
                             Dictionary<int, ulong> localThreads = pthreads.ContainsKey(process.Id) ? pthreads[process.Id] : null;
@@ -93,10 +92,10 @@ namespace PMThreadMonitor
 
                                 ulong threadTime = NativeMethods.GetThreadCycles(handle);
 
+                                totalThreads++;
                                 if (!localThreads.ContainsKey(pt.Id))
                                 {
                                     localThreads.Add(pt.Id, (ulong)threadTime);
-                                    totalThreads++;
                                 }
                                 else
                                 {
