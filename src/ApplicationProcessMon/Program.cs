@@ -90,6 +90,13 @@ namespace PMThreadMonitor
 
                                 IntPtr handle = NativeMethods.OpenThread(NativeMethods.ThreadAccess.QUERY_INFORMATION, false, (uint)pt.Id);
 
+                                //A thread that has ended since the enumeration, or that we may not open, has no handle: skip it, not the whole check.
+                                //
+                                if (handle == IntPtr.Zero)
+                                {
+                                    continue;
+                                }
+
                                 ulong threadTime = NativeMethods.GetThreadCycles(handle);
 
                                 totalThreads++;
