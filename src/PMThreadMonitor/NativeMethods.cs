@@ -36,7 +36,7 @@ namespace PMThreadMonitor
         [DllImport("kernel32.dll", EntryPoint = "QueryThreadCycleTime", SetLastError = true)]
         private static extern bool QueryThreadCycleTime(IntPtr hThread, out UInt64 cycles);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32.dll", SetLastError = true)]
         public static extern IntPtr OpenThread(ThreadAccess dwDesiredAccess, bool bInheritHandle, uint dwThreadId);
 
         [DllImport("kernel32", CharSet = CharSet.Auto, SetLastError = true)]

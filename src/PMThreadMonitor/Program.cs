@@ -102,7 +102,7 @@ namespace PMThreadMonitor
                                 totalThreads++;
                                 if (!localThreads.ContainsKey(pt.Id))
                                 {
-                                    localThreads.Add(pt.Id, (ulong)threadTime);
+                                    localThreads.Add(pt.Id, threadTime);
                                 }
                                 else
                                 {
